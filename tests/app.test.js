@@ -1,8 +1,9 @@
 // Tests through the built program, started as a user starts it (mono, under Xvfb) with HOME at a
-// fresh folder. No browser is registered there, so the program shows its small window at once.
+// fresh folder. No browser is registered there, so the program shows its small window at once;
+// the last test starts it with stubs/start, which registers one.
 const { test, before, after } = require("node:test");
 const assert = require("node:assert");
-const { spawn, execFileSync } = require("node:child_process");
+const { spawn, spawnSync, execFileSync } = require("node:child_process");
 const fs = require("node:fs");
 const http = require("node:http");
 const os = require("node:os");
@@ -60,16 +61,21 @@ function toneWav(seconds, rate) {
   return out;
 }
 
-before(async () => {
-  fs.mkdirSync(home);
+async function start(command, args) {
   // Mono's X input method crashes now and then when the Save dialog's thread makes its window.
-  app = spawn("mono", [exe], { env: { ...process.env, HOME: home, MONO_WINFORMS_XIM_STYLE: "disabled" }, stdio: ["ignore", "inherit", "inherit"] });
+  app = spawn(command, args, { env: { ...process.env, HOME: home, MONO_WINFORMS_XIM_STYLE: "disabled" }, stdio: ["ignore", "inherit", "inherit"] });
   app.exited = new Promise(resolve => app.on("exit", resolve));
   url = await until(() => fs.existsSync(runFile) && fs.readFileSync(runFile, "utf8"));
+}
+
+before(async () => {
+  fs.mkdirSync(home);
+  await start("mono", [exe]);
 });
 
 after(() => {
   app.kill();
+  spawnSync("pkill", ["-f", "--", "--user-data-dir=" + home]);
   fs.rmSync(home, { recursive: true, force: true });
 });
 
@@ -136,11 +142,11 @@ test("the page: a tone slowed to 0.80x and saved as WAV, MP3 and video", async (
     for (const format of ["wav", "mp3", "video"]) {
       await page.selectOption("#format", format);
       await page.click("#save");
-      await until(() => xdotool("search", "--name", "Save your song"), 60000);
-      const name = path.join(home, "out-" + format);
-      await answerSaveDialog(name);
+      await answerSaveDialog(path.join(home, "out-" + format));
       await page.waitForFunction(() => document.getElementById("status").textContent.startsWith("Saved "));
-      saved[format] = fs.readFileSync(fs.readdirSync(home).filter(f => f.startsWith("out-" + format)).map(f => path.join(home, f))[0]);
+      const name = (await page.textContent("#status")).match(/^Saved (out-.*) in (.*)$/);
+      assert.strictEqual(name[2], home);
+      saved[format] = fs.readFileSync(path.join(home, name[1]));
     }
     const wav = saved.wav;
     assert.strictEqual(wav.toString("ascii", 0, 4), "RIFF");
@@ -157,4 +163,15 @@ test("quit: the small window's Quit ends the program and removes running.txt", a
   xdotool("mousemove", "--window", small, "319", "96", "click", "1");
   await app.exited;
   assert.ok(!fs.existsSync(runFile));
+});
+
+test("with a browser: the page opens in its app window, and again from the small window's button", async () => {
+  await start(path.join(__dirname, "../stubs/start"), []);
+  const appWindows = () => xdotool("search", "--onlyvisible", "--class", "chromium").split("\n").filter(Boolean);
+  const first = await until(() => appWindows()[0]);
+  await until(() => xdotool("getwindowname", first) == "Slowed n Sped Up");
+  // No lockfile shows the window here, so after 25 s the small window appears beside it.
+  const small = await until(() => xdotool("search", "--name", "^Slowed n Sped Up$").split("\n").find(w => w != first), 40000);
+  xdotool("mousemove", "--window", small, "73", "96", "click", "1");
+  await until(() => appWindows().length == 2);
 });
