@@ -63,14 +63,22 @@ function toneWav(seconds, rate) {
 
 async function start(command, args) {
   // Mono's X input method crashes now and then when the Save dialog's thread makes its window.
-  app = spawn(command, args, { env: { ...process.env, HOME: home, MONO_WINFORMS_XIM_STYLE: "disabled" }, stdio: ["ignore", "inherit", "inherit"] });
+  app = spawn(command, args, { env: { ...process.env, HOME: home, MONO_WINFORMS_XIM_STYLE: "disabled" }, cwd: home, stdio: ["ignore", "inherit", "inherit"] });
   app.exited = new Promise(resolve => app.on("exit", resolve));
   url = await until(() => fs.existsSync(runFile) && fs.readFileSync(runFile, "utf8"));
+}
+
+// The small window, once it shows.
+async function smallWindow(besides, ms) {
+  const small = await until(() => xdotool("search", "--onlyvisible", "--name", "^Slowed n Sped Up$").split("\n").find(w => w && w != besides), ms);
+  await sleep(500);
+  return small;
 }
 
 before(async () => {
   fs.mkdirSync(home);
   await start("mono", [exe]);
+  await smallWindow();
 });
 
 after(() => {
@@ -159,7 +167,7 @@ test("the page: a tone slowed to 0.80x and saved as WAV, MP3 and video", async (
 });
 
 test("quit: the small window's Quit ends the program and removes running.txt", async () => {
-  const small = await until(() => xdotool("search", "--name", "^Slowed n Sped Up$"));
+  const small = await smallWindow();
   xdotool("mousemove", "--window", small, "319", "96", "click", "1");
   await app.exited;
   assert.ok(!fs.existsSync(runFile));
@@ -171,7 +179,7 @@ test("with a browser: the page opens in its app window, and again from the small
   const first = await until(() => appWindows()[0]);
   await until(() => xdotool("getwindowname", first) == "Slowed n Sped Up");
   // No lockfile shows the window here, so after 25 s the small window appears beside it.
-  const small = await until(() => xdotool("search", "--name", "^Slowed n Sped Up$").split("\n").find(w => w != first), 40000);
+  const small = await smallWindow(first, 40000);
   xdotool("mousemove", "--window", small, "73", "96", "click", "1");
   await until(() => appWindows().length == 2);
 });
