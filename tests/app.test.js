@@ -149,8 +149,10 @@ test("the page: a tone slowed to 0.80x and saved as WAV, MP3 and video", async (
     const saved = {};
     for (const format of ["wav", "mp3", "video"]) {
       await page.selectOption("#format", format);
+      const posted = page.waitForRequest(r => r.url().includes("/__save?"));
       await page.click("#save");
       await answerSaveDialog(path.join(home, "out-" + format));
+      assert.match(new URL((await posted).url()).searchParams.get("name"), /^tone \(slowed\)\.(wav|mp3|mp4|webm)$/);
       await page.waitForFunction(() => document.getElementById("status").textContent.startsWith("Saved "));
       const name = (await page.textContent("#status")).match(/^Saved (out-.*) in (.*)$/);
       assert.strictEqual(name[2], home);
